@@ -1,0 +1,63 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace ManagerCash
+{
+    /// <summary>
+    /// The cash desk's main window: opens the manager, cash desk and terminal pages.
+    /// </summary>
+    class MainForm : Form
+    {
+        string m_manager_url;
+        string m_cashdesk_url;
+        string m_terminal_url;
+        // Nothing in the program says yet what consumes these two settings.
+        UInt32 m_smartcard_pass;
+        bool m_print_ticket_auto;
+
+        public MainForm(string app_name, string culture, string manager_url, string cashdesk_url, string terminal_url, string cashdesk_code, Int16 smartcardreader_comport, UInt32 smartcard_pass, Int16 barcodereader_com_port, bool print_ticket_auto)
+        {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
+            m_manager_url = manager_url;
+            m_cashdesk_url = cashdesk_url;
+            m_terminal_url = terminal_url;
+            m_smartcard_pass = smartcard_pass;
+            m_print_ticket_auto = print_ticket_auto;
+
+            Text = app_name + " - " + cashdesk_code;
+            ClientSize = new Size(340, 160);
+            AddButton("Manager", 10, 10, delegate { OpenURL(m_manager_url); });
+            AddButton("Cash desk", 120, 10, delegate { OpenURL(m_cashdesk_url); });
+            AddButton("Terminal", 230, 10, delegate { OpenURL(m_terminal_url); });
+        }
+
+        Button AddButton(string text, int x, int y, EventHandler click)
+        {
+            Button button = new Button();
+            button.Text = text;
+            button.SetBounds(x, y, 100, 30);
+            button.Click += click;
+            Controls.Add(button);
+            return button;
+        }
+
+        /// <summary>
+        /// Opens the page in the system's browser.
+        /// </summary>
+        void OpenURL(string url)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+            }
+        }
+    }
+}
