@@ -17,6 +17,9 @@ namespace ManagerCash
         // Nothing in the program says yet what consumes these two settings.
         UInt32 m_smartcard_pass;
         bool m_print_ticket_auto;
+        CardReader m_card_reader;
+        TextBox m_track2;
+        TextBox m_track3;
 
         public MainForm(string app_name, string culture, string manager_url, string cashdesk_url, string terminal_url, string cashdesk_code, Int16 smartcardreader_comport, UInt32 smartcard_pass, Int16 barcodereader_com_port, bool print_ticket_auto)
         {
@@ -27,12 +30,16 @@ namespace ManagerCash
             m_terminal_url = terminal_url;
             m_smartcard_pass = smartcard_pass;
             m_print_ticket_auto = print_ticket_auto;
+            m_card_reader = new CardReader(smartcardreader_comport);
 
             Text = app_name + " - " + cashdesk_code;
             ClientSize = new Size(340, 160);
             AddButton("Manager", 10, 10, delegate { OpenURL(m_manager_url); });
             AddButton("Cash desk", 120, 10, delegate { OpenURL(m_cashdesk_url); });
             AddButton("Terminal", 230, 10, delegate { OpenURL(m_terminal_url); });
+            AddButton("Read card", 10, 50, delegate { ReadCard(); });
+            m_track2 = AddTextBox(120, 50);
+            m_track3 = AddTextBox(120, 80);
         }
 
         Button AddButton(string text, int x, int y, EventHandler click)
@@ -43,6 +50,38 @@ namespace ManagerCash
             button.Click += click;
             Controls.Add(button);
             return button;
+        }
+
+        TextBox AddTextBox(int x, int y)
+        {
+            TextBox text_box = new TextBox();
+            text_box.ReadOnly = true;
+            text_box.SetBounds(x, y, 210, 25);
+            Controls.Add(text_box);
+            return text_box;
+        }
+
+        /// <summary>
+        /// Shows tracks 2 and 3 of the card in the reader, or the reader's error text.
+        /// </summary>
+        void ReadCard()
+        {
+            string track2, track3, error;
+            try
+            {
+                if (m_card_reader.ReadData_Track23(out track2, out track3, out error) != 0)
+                {
+                    System.Windows.Forms.MessageBox.Show(error);
+                    return;
+                }
+            }
+            catch (DllNotFoundException ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+                return;
+            }
+            m_track2.Text = track2;
+            m_track3.Text = track3;
         }
 
         /// <summary>

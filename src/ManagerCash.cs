@@ -116,9 +116,9 @@ namespace ManagerCash
         {
             Byte[] dtrack2 = new Byte[1024];
             Byte[] err = new Byte[1024];
-            // The array passed to the native call is exactly the encoded string's bytes.
+            // The string's bytes go into the zeroed buffer, so a zero byte follows them.
             // ASCII.GetBytes writes '?' for any character outside 0–127.
-            dtrack2 = System.Text.Encoding.ASCII.GetBytes(DataTrack2);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack2, 0, DataTrack2.Length, dtrack2, 0);
             Int16 retval = gMagCard_WriteData2(m_port, dtrack2, err);
             Error = System.Text.Encoding.ASCII.GetString(err);
             Error = Error.Substring(0, Error.IndexOf('\0'));
@@ -139,7 +139,7 @@ namespace ManagerCash
         {
             Byte[] dtrack3 = new Byte[1024];
             Byte[] err = new Byte[1024];
-            dtrack3 = System.Text.Encoding.ASCII.GetBytes(DataTrack3);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack3, 0, DataTrack3.Length, dtrack3, 0);
             Int16 retval = gMagCard_WriteData3(m_port, dtrack3, err);
             Error = System.Text.Encoding.ASCII.GetString(err);
             Error = Error.Substring(0, Error.IndexOf('\0'));
@@ -168,8 +168,8 @@ namespace ManagerCash
             Byte[] dtrack2 = new Byte[1024];
             Byte[] dtrack3 = new Byte[1024];
             Byte[] err = new Byte[1024];
-            dtrack2 = System.Text.Encoding.ASCII.GetBytes(DataTrack2);
-            dtrack3 = System.Text.Encoding.ASCII.GetBytes(DataTrack3);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack2, 0, DataTrack2.Length, dtrack2, 0);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack3, 0, DataTrack3.Length, dtrack3, 0);
             Int16 retval = gMagCard_WriteData23(m_port, dtrack2, dtrack3, err);
             Error = System.Text.Encoding.ASCII.GetString(err);
             Error = Error.Substring(0, Error.IndexOf('\0'));
@@ -202,9 +202,9 @@ namespace ManagerCash
             Byte[] dtrack2 = new Byte[1024];
             Byte[] dtrack3 = new Byte[1024];
             Byte[] err = new Byte[1024];
-            dtrack1 = System.Text.Encoding.ASCII.GetBytes(DataTrack1);
-            dtrack2 = System.Text.Encoding.ASCII.GetBytes(DataTrack2);
-            dtrack3 = System.Text.Encoding.ASCII.GetBytes(DataTrack3);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack1, 0, DataTrack1.Length, dtrack1, 0);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack2, 0, DataTrack2.Length, dtrack2, 0);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack3, 0, DataTrack3.Length, dtrack3, 0);
             Int16 retval = gMagCard_WriteData123(m_port, dtrack1, dtrack2, dtrack3, err);
             Error = System.Text.Encoding.ASCII.GetString(err);
             Error = Error.Substring(0, Error.IndexOf('\0'));
@@ -215,8 +215,8 @@ namespace ManagerCash
             Byte[] dtrack1 = new Byte[1024];
             Byte[] dtrack2 = new Byte[1024];
             Byte[] err = new Byte[1024];
-            dtrack1 = System.Text.Encoding.ASCII.GetBytes(DataTrack1);
-            dtrack2 = System.Text.Encoding.ASCII.GetBytes(DataTrack2);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack1, 0, DataTrack1.Length, dtrack1, 0);
+            System.Text.Encoding.ASCII.GetBytes(DataTrack2, 0, DataTrack2.Length, dtrack2, 0);
             Int16 retval = gMagCard_WriteData12(m_port, dtrack1, dtrack2, err);
             Error = System.Text.Encoding.ASCII.GetString(err);
             Error = Error.Substring(0, Error.IndexOf('\0'));

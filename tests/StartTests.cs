@@ -43,6 +43,11 @@ namespace ManagerCash.Tests
             AppDomain.CurrentDomain.SetData("culture", Thread.CurrentThread.CurrentCulture.Name + " " + Thread.CurrentThread.CurrentUICulture.Name);
         }
 
+        internal static MainForm NewForm()
+        {
+            return new MainForm("ManagerCash", "en-US", "http://localhost/manager", "http://localhost/cashdesk", "http://localhost/terminal", "1", 1, 0xFFFFFFFF, 2, false);
+        }
+
         [Fact]
         public void MainOpensTheFormWithTheShippedSettings()
         {
