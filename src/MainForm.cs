@@ -20,6 +20,9 @@ namespace ManagerCash
         CardReader m_card_reader;
         TextBox m_track2;
         TextBox m_track3;
+        BarcodeReader m_barcode_reader;
+        System.Windows.Forms.Timer m_barcode_timer = new System.Windows.Forms.Timer();
+        TextBox m_barcode;
 
         public MainForm(string app_name, string culture, string manager_url, string cashdesk_url, string terminal_url, string cashdesk_code, Int16 smartcardreader_comport, UInt32 smartcard_pass, Int16 barcodereader_com_port, bool print_ticket_auto)
         {
@@ -31,6 +34,9 @@ namespace ManagerCash
             m_smartcard_pass = smartcard_pass;
             m_print_ticket_auto = print_ticket_auto;
             m_card_reader = new CardReader(smartcardreader_comport);
+            m_barcode_reader = new BarcodeReader(barcodereader_com_port);
+            m_barcode_timer.Interval = 500;
+            m_barcode_timer.Tick += delegate { ReadBarcode(); };
 
             Text = app_name + " - " + cashdesk_code;
             ClientSize = new Size(340, 160);
@@ -40,6 +46,7 @@ namespace ManagerCash
             AddButton("Read card", 10, 50, delegate { ReadCard(); });
             m_track2 = AddTextBox(120, 50);
             m_track3 = AddTextBox(120, 80);
+            m_barcode = AddTextBox(120, 120);
         }
 
         Button AddButton(string text, int x, int y, EventHandler click)
@@ -82,6 +89,46 @@ namespace ManagerCash
             }
             m_track2.Text = track2;
             m_track3.Text = track3;
+        }
+
+        /// <summary>
+        /// Starts polling the barcode reader once it is initialized.
+        /// </summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            short retval;
+            try
+            {
+                retval = m_barcode_reader.Initialize();
+            }
+            catch (DllNotFoundException ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+                return;
+            }
+            if (retval != 0)
+            {
+                System.Windows.Forms.MessageBox.Show("Error: the barcode reader's Initialize returned " + retval.ToString());
+                return;
+            }
+            m_barcode_timer.Start();
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (m_barcode_timer.Enabled)
+            {
+                m_barcode_timer.Stop();
+                m_barcode_reader.Deinitialize();
+            }
+            base.OnFormClosed(e);
+        }
+
+        void ReadBarcode()
+        {
+            string barcode;
+            if (m_barcode_reader.GetBarcode(out barcode) == 0) m_barcode.Text = barcode;
         }
 
         /// <summary>

@@ -25,6 +25,40 @@ namespace ManagerCash
     }
 
     /// <summary>
+    /// Managed wrapper around the barcode reader calls. Every method passes the native return code
+    /// back unchanged, and its meaning is defined by the library.
+    /// </summary>
+    class BarcodeReader : ArgoxAS8150
+    {
+        protected short m_port;
+        public BarcodeReader(short port)
+        {
+            // The port is only stored here, as in CardReader.
+            m_port = port;
+        }
+        public short Initialize()
+        {
+            return Initialize(m_port);
+        }
+        public new short Deinitialize()
+        {
+            return ArgoxAS8150.Deinitialize();
+        }
+        /// <summary>
+        /// The native call writes into a 1024-byte buffer that starts out all zero. The text ends
+        /// at the first zero byte.
+        /// </summary>
+        public short GetBarcode(out string Barcode)
+        {
+            Byte[] barcode = new Byte[1024];
+            Int16 retval = GetBarcode(m_port, barcode);
+            Barcode = System.Text.Encoding.ASCII.GetString(barcode);
+            Barcode = Barcode.Substring(0, Barcode.IndexOf('\0'));
+            return retval;
+        }
+    }
+
+    /// <summary>
     /// Bindings to the magnetic card reader library. Each call takes a port number and a
     /// caller-allocated error buffer, which the native side fills with text.
     /// </summary>

@@ -55,13 +55,18 @@ namespace ManagerCash.Tests
         public void ReadCardShowsTracks2And3()
         {
             File.WriteAllLines(m_card_file, new[] { "track one", "track two", "track three" });
-            using (MainForm form = StartTests.NewForm())
+            MainForm form = StartTests.NewForm();
+            form.Show();
+            try
             {
-                form.Show();
                 form.Controls.OfType<Button>().Single(b => b.Text == "Read card").PerformClick();
                 TextBox[] text_boxes = form.Controls.OfType<TextBox>().ToArray();
                 Assert.Equal("track two", text_boxes[0].Text);
                 Assert.Equal("track three", text_boxes[1].Text);
+            }
+            finally
+            {
+                form.Close();
             }
         }
     }
