@@ -7,7 +7,8 @@ using System.Windows.Forms;
 namespace ManagerCash
 {
     /// <summary>
-    /// The cash desk's main window: opens the manager, cash desk and terminal pages.
+    /// The cash desk's main window: opens the manager, cash desk and terminal pages, reads the card in
+    /// the card reader and shows each barcode scanned.
     /// </summary>
     class MainForm : Form
     {
@@ -49,14 +50,13 @@ namespace ManagerCash
             m_barcode = AddTextBox(120, 120);
         }
 
-        Button AddButton(string text, int x, int y, EventHandler click)
+        void AddButton(string text, int x, int y, EventHandler click)
         {
             Button button = new Button();
             button.Text = text;
             button.SetBounds(x, y, 100, 30);
             button.Click += click;
             Controls.Add(button);
-            return button;
         }
 
         TextBox AddTextBox(int x, int y)
