@@ -63,7 +63,9 @@ namespace ManagerCash.Tests
             config.Descendants("add").Single(e => (string)e.Attribute("key") == "PrintTicketAuto").Remove();
             string config_file = Path.GetTempFileName();
             config.Save(config_file);
-            Assert.Null(RunMain(config_file).GetData("caption"));
+            object caption = RunMain(config_file).GetData("caption");
+            File.Delete(config_file);
+            Assert.Null(caption);
         }
     }
 }
