@@ -28,15 +28,17 @@ namespace ManagerCash.Tests
         {
             CardReader reader = new CardReader(1);
             string track1, track2, track3, error;
-            Assert.Equal(0, reader.WriteData_Track123("%B1234^CARD?", "1234567890123456", "3333", out error));
+            Assert.Equal(0, reader.WriteData_Track123("%B1234^CARDHOLD?", "1234567890123456", "3333", out error));
             Assert.Equal(0, reader.WriteData_Track2("12345678", out error));
             Assert.Equal(0, reader.ReadData_Track123(out track1, out track2, out track3, out error));
-            Assert.Equal(new[] { "%B1234^CARD?", "12345678", "3333" }, new[] { track1, track2, track3 });
-            Assert.Equal(0, reader.WriteData_Track12("1", "22", out error));
+            Assert.Equal(new[] { "%B1234^CARDHOLD?", "12345678", "3333" }, new[] { track1, track2, track3 });
+            Assert.Equal(0, reader.WriteData_Track12("%B5678^NEW^NAME?", "22", out error));
             Assert.Equal(0, reader.WriteData_Track3("87654321876543218765432187654321", out error));
-            Assert.Equal(0, reader.ReadData_Track2(out track2, out error));
-            Assert.Equal("22", track2);
+            Assert.Equal(0, reader.ReadData_Track123(out track1, out track2, out track3, out error));
+            Assert.Equal(new[] { "%B5678^NEW^NAME?", "22", "87654321876543218765432187654321" }, new[] { track1, track2, track3 });
             Assert.Equal(0, reader.WriteData_Track23("2222222222222222", "3", out error));
+            Assert.Equal(0, reader.ReadData_Track2(out track2, out error));
+            Assert.Equal("2222222222222222", track2);
             Assert.Equal(0, reader.ReadData_Track3(out track3, out error));
             Assert.Equal("3", track3);
             Assert.Equal(0, reader.ReadData_Track23(out track2, out track3, out error));
