@@ -84,7 +84,7 @@ namespace ManagerCash
             }
             catch (DllNotFoundException ex)
             {
-                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message);
                 return;
             }
             m_track2.Text = track2;
@@ -104,7 +104,7 @@ namespace ManagerCash
             }
             catch (DllNotFoundException ex)
             {
-                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message);
                 return;
             }
             if (retval != 0)
@@ -142,7 +142,7 @@ namespace ManagerCash
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message);
             }
         }
     }

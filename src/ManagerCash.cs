@@ -357,7 +357,7 @@ namespace ManagerCash
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message.ToString());
+                System.Windows.Forms.MessageBox.Show("Error: " + ex.Message);
                 return;
             }
             // AppName
